@@ -1,0 +1,40 @@
+using System;
+
+namespace PSMan.Core.Ipc.Commands;
+
+public class GetWatchedLogFilesRequest
+{
+    public Guid ScriptId { get; set; }
+}
+
+public class GetWatchedLogFilesResponse
+{
+    /// <summary>
+    /// Initialised to an empty array so a response never carries a null collection.
+    /// </summary>
+    public WatchedLogFileDto[] Files { get; set; } = [];
+}
+
+public class SetWatchedLogFileResponse
+{
+    public WatchedLogFileDto? File { get; set; }
+}
+
+public class DeleteWatchedLogFileRequest
+{
+    public Guid Id { get; set; }
+}
+
+public class DeleteWatchedLogFileResponse
+{
+    public bool Deleted { get; set; }
+}
+
+public class ReadWatchedLogFileRequest
+{
+    public Guid Id { get; set; }
+    /// <summary>
+    /// Defaults to 200 lines when the sender gives no count.
+    /// </summary>
+    public int Lines { get; set; } = 200;
+}
