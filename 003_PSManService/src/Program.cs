@@ -160,6 +160,12 @@ public class Program
             {
                 logger.LogWarning(ex, "Migration: WatchedLogFiles create skipped");
             }
+
+            if (settings.PurgeLogsOnStartup)
+            {
+                var purged = await scope.ServiceProvider.GetRequiredService<PSMan.Service.Logging.RunLogWriter>().PurgeExpiredLogsAsync();
+                logger.LogInformation("Purged {Count} expired run log folder(s)", purged);
+            }
         }
 
         // Runs only after the schema and folders are ready, so the worker and scheduler never see

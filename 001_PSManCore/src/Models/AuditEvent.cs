@@ -10,7 +10,7 @@ public class AuditEvent
     /// <summary>
     /// Entity names are free strings; readers match them by text.
     /// </summary>
-    public string EntityType { get; set; } = null!;  // "Script", "CredentialProfile", "Settings"
+    public string? EntityType { get; set; }         // "Script", "CredentialProfile", "Settings"
     public Guid? EntityId { get; set; }
     public string Summary { get; set; } = null!;
     public string? Details { get; set; }             // JSON

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using PSMan.Core.Enums;
 
 namespace PSMan.Core.Models;
@@ -24,4 +25,13 @@ public class CredentialProfile
 
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
+
+    // Last use by a run; only the latest is kept.
+    public DateTime? LastUsedAt { get; set; }
+    public Guid? LastUsedByScriptId { get; set; }
+    public bool? LastRunSucceeded { get; set; }
+    public string? LastFailureReason { get; set; }
+
+    [JsonIgnore]
+    public ICollection<Script> Scripts { get; set; } = new List<Script>();
 }

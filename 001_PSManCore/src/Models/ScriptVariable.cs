@@ -14,6 +14,7 @@ public class ScriptVariable
     /// </summary>
     public string DefaultValue { get; set; } = string.Empty; // encrypted if Type == Secret
     public string? Description { get; set; }
+    public bool IsEnabled { get; set; } = true;
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
 }

@@ -104,6 +104,14 @@ public class RunRepository
             .ToListAsync();
     }
 
+    /// <summary>One log stream with its run, whose LogFolder locates the stream's file.</summary>
+    public async Task<RunLogStream?> GetLogStreamAsync(Guid id)
+    {
+        return await _db.RunLogStreams
+            .Include(s => s.ScriptRun)
+            .FirstOrDefaultAsync(s => s.Id == id);
+    }
+
     /// <summary>
     /// Setzt hängende Runs im Status Running auf Failed.
     /// </summary>

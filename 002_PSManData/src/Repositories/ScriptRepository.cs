@@ -88,6 +88,15 @@ public class ScriptRepository
         return script.Trigger;
     }
 
+    /// <summary>Removes the script's trigger row; the script itself stays.</summary>
+    public async Task DeleteTriggerAsync(Script script)
+    {
+        if (script.Trigger == null) return;
+        _db.Triggers.Remove(script.Trigger);
+        script.Trigger = null;
+        await _db.SaveChangesAsync();
+    }
+
     public async Task DeleteAsync(Guid id)
     {
         // Deleting an unknown id does nothing and saves nothing.

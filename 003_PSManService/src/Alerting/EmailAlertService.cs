@@ -64,10 +64,11 @@ public class EmailAlertService
             // Set only after a successful send, so a failed attempt leaves the run eligible for
             // another alert.
             run.AlertSent = true;
+            await scope.ServiceProvider.GetRequiredService<RunRepository>().UpdateAsync(run);
             _logger.LogInformation("Failure alert sent for {Name} to {Email}", script.Name, toAddress);
 
             await auditRepo.LogAsync(Core.Enums.AuditEventType.AlertSent, "Script", script.Id,
-                $"Alert sent to {toAddress} for run {run.Id}", triggeredBy: "Service");
+                $"Alert sent to {toAddress} for run {run.Id}", initiatedBy: "Service");
         }
         catch (Exception ex)
         {

@@ -107,16 +107,17 @@ public class ScriptRunner
     public async Task RunWithAutoRestartAsync(
         Script script,
         RunTriggerSource source,
-        CancellationToken serviceCt)
+        CancellationToken serviceCt,
+        TaskCompletionSource<ScriptRun>? started = null)
     {
         var loopToken = RegisterRestartLoop(script.Id);
         try
         {
             while (!serviceCt.IsCancellationRequested && !loopToken.IsCancellationRequested)
             {
-                var run = await ExecuteAsync(script, source, serviceCt);
+                var run = await ExecuteAsync(script, source, serviceCt, started);
 
-                if (run.Status == RunStatus.CancelledByStop ||
+                if (run.Status == RunStatus.Cancelled ||
                     run.Status == RunStatus.TimedOut ||
                     !script.AutoRestart ||
                     serviceCt.IsCancellationRequested ||
@@ -152,7 +153,8 @@ public class ScriptRunner
     public async Task<ScriptRun> ExecuteAsync(
         Script script,
         RunTriggerSource triggerSource,
-        CancellationToken serviceCt)
+        CancellationToken serviceCt,
+        TaskCompletionSource<ScriptRun>? started = null)
     {
         using var scope = _scopeFactory.CreateScope();
         var runRepo     = scope.ServiceProvider.GetRequiredService<RunRepository>();
@@ -165,6 +167,8 @@ public class ScriptRunner
             LogFolder     = _logWriter.ResolveRunFolder(script.LogFolderName),
         });
 
+        // Tells a caller that does not wait for the run which run it started.
+        started?.TrySetResult(run);
         await PipeServer.PushRunStartedAsync(run, script.Name);
         _runScripts[run.Id] = script.Id;
 
@@ -314,7 +318,7 @@ public class ScriptRunner
 
         using var ps = PowerShell.Create();
         ps.Runspace = runspace;
-        var scriptText = File.ReadAllText(script.FilePath);
+        var scriptText = File.ReadAllText(Path.Combine(settings.ScriptRootPath, script.FilePath));
         ps.AddScript(scriptText);
 
         var outputLines      = new List<string>();
@@ -368,7 +372,7 @@ public class ScriptRunner
                 if (invokeLinkedCts.Token.IsCancellationRequested)
                 {
                     run.Status = ct.IsCancellationRequested
-                        ? RunStatus.CancelledByStop
+                        ? RunStatus.Cancelled
                         : RunStatus.TimedOut;
                 }
                 else
@@ -384,13 +388,13 @@ public class ScriptRunner
             {
                 ps.Stop();
                 run.Status = ct.IsCancellationRequested
-                    ? RunStatus.CancelledByStop
+                    ? RunStatus.Cancelled
                     : RunStatus.TimedOut;
             }
             catch (PipelineStoppedException)
             {
                 run.Status = ct.IsCancellationRequested
-                    ? RunStatus.CancelledByStop
+                    ? RunStatus.Cancelled
                     : RunStatus.TimedOut;
             }
             catch (Exception ex)
@@ -409,8 +413,10 @@ public class ScriptRunner
             run.PeakWorkingSetBytes    = Process.GetCurrentProcess().PeakWorkingSet64;
 
             // Drain stream pipes and close log files
-            writeLog.Dispose();
+            // Closing the write end first lets the consumer read to the end before the pipe goes.
+            writeLog.PipeClient.Dispose();
             await namedPipeTask;
+            writeLog.Dispose();
             outputWriter.Dispose();
             errorWriter.Dispose();
             warningWriter.Dispose();
@@ -439,7 +445,7 @@ public class ScriptRunner
         foreach (var local in await varRepo.GetScriptVariablesAsync(scriptId))
         {
             if (local.IsEnabled)
-                dict[local.Name] = DecryptVariable(local.Type, local.Value);
+                dict[local.Name] = DecryptVariable(local.Type, local.DefaultValue);
         }
 
         return dict;

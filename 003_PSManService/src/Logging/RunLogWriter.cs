@@ -79,7 +79,7 @@ public class RunLogWriter
         // file.
         streamRecords.Add(await WriteStreamAsync(runDir, run.Id, LogStreamType.Error,   null, errorLines));
         streamRecords.Add(await WriteStreamAsync(runDir, run.Id, LogStreamType.Warning, null, warningLines));
-        streamRecords.Add(await WriteStreamAsync(runDir, run.Id, LogStreamType.Info,    null, infoLines));
+        streamRecords.Add(await WriteStreamAsync(runDir, run.Id, LogStreamType.Information, null, infoLines));
 
         // Drain named lines into per-label buckets
         var named = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
@@ -122,6 +122,31 @@ public class RunLogWriter
         var metaPath = Path.Combine(runDir, "_meta.json");
         var metaJson = JsonSerializer.Serialize(meta, new JsonSerializerOptions { WriteIndented = true });
         await File.WriteAllTextAsync(metaPath, metaJson);
+    }
+
+    /// <summary>
+    /// Deletes the log folders of runs older than their script's LogRetentionDays; the run records
+    /// stay. Called once at service startup when PurgeLogsOnStartup is set.
+    /// </summary>
+    public async Task<int> PurgeExpiredLogsAsync()
+    {
+        using var scope = _scopeFactory.CreateScope();
+        var settings = await scope.ServiceProvider.GetRequiredService<SettingsRepository>().GetAsync();
+        var runRepo  = scope.ServiceProvider.GetRequiredService<RunRepository>();
+        var purged   = 0;
+        foreach (var script in await scope.ServiceProvider.GetRequiredService<ScriptRepository>().GetAllAsync())
+        {
+            var (runs, _) = await runRepo.GetPagedAsync(script.Id, 1, int.MaxValue,
+                to: DateTime.UtcNow.AddDays(-script.LogRetentionDays));
+            foreach (var run in runs)
+            {
+                var runDir = Path.Combine(settings.LogRootPath, run.LogFolder);
+                if (string.IsNullOrEmpty(run.LogFolder) || !Directory.Exists(runDir)) continue;
+                Directory.Delete(runDir, recursive: true);
+                purged++;
+            }
+        }
+        return purged;
     }
 
     private static async Task<RunLogStream> WriteStreamAsync(

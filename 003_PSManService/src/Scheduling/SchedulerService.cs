@@ -9,6 +9,7 @@ using PSMan.Core.Models;
 using PSMan.Data.Repositories;
 using Quartz;
 using Quartz.Impl;
+using Quartz.Impl.Matchers;
 using Quartz.Spi;
 
 namespace PSMan.Service.Scheduling;
@@ -135,6 +136,12 @@ public class SchedulerService
         await _scheduler.ResumeJob(new JobKey(scriptId.ToString(), "scripts"));
     }
 
+    public async Task<int> GetScheduledJobCountAsync()
+    {
+        if (_scheduler is null) return 0;
+        return (await _scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals("scripts"))).Count;
+    }
+
     public async Task<List<DateTime>> GetNextFireTimesAsync(Guid scriptId, int count)
     {
         var result = new List<DateTime>();
@@ -176,24 +183,24 @@ public class SchedulerService
                 {
                     _ = t.MisfirePolicy switch
                     {
-                        MisfirePolicy.FireAndProceed => c.WithMisfireHandlingInstructionFireAndProceed(),
-                        MisfirePolicy.Skip           => c.WithMisfireHandlingInstructionDoNothing(),
+                        MisfirePolicy.FireOnceNow    => c.WithMisfireHandlingInstructionFireAndProceed(),
+                        MisfirePolicy.SkipMissed     => c.WithMisfireHandlingInstructionDoNothing(),
                         _                            => c.WithMisfireHandlingInstructionFireAndProceed()
                     };
                 })
                     .Build(),
 
-            TriggerType.RepeatInterval when t.IntervalSeconds.HasValue =>
+            TriggerType.Interval when t.IntervalSeconds.HasValue =>
                 build.WithSimpleSchedule(s =>
                     s.WithIntervalInSeconds(t.IntervalSeconds.Value).RepeatForever())
                     .Build(),
 
-            TriggerType.RunOnce when t.RunAt.HasValue =>
+            TriggerType.OneShot when t.RunAt.HasValue =>
                 build.StartAt(t.RunAt.Value)
                     .WithSimpleSchedule(s => s.WithRepeatCount(0))
                     .Build(),
 
-            TriggerType.RunOnStartup =>
+            TriggerType.OnStartup =>
                 build.StartNow()
                     .WithSimpleSchedule(s => s.WithRepeatCount(0))
                     .Build(),

@@ -119,7 +119,7 @@ public class ScriptJob : IJob
 
                 // Only these three statuses alert, and only when the script opts in; Stopped and
                 // successful runs never send one.
-                if (run.Status is RunStatus.Failed or RunStatus.TimedOut or RunStatus.Interrupted
+                if (run.Status is RunStatus.Failed or RunStatus.TimedOut or RunStatus.ImpersonationFailed
                     && script.AlertOnFailure)
                 {
                     await alertService.SendFailureAlertAsync(script, run);
@@ -128,7 +128,7 @@ public class ScriptJob : IJob
                 // ── AutoRestart handling ─────────────────────────────────────
                 if (context.CancellationToken.IsCancellationRequested
                     || loopToken.IsCancellationRequested
-                    || run.Status == RunStatus.Stopped)
+                    || run.Status == RunStatus.Cancelled)
                     break;
 
                 // Reloaded so a script deleted, disabled or with AutoRestart turned off during the

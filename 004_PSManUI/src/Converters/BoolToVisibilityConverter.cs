@@ -137,10 +137,10 @@ namespace PSMan.UI.Converters
             if (value is PSMan.Core.Enums.RunStatus status)
                 return status switch
                 {
-                    PSMan.Core.Enums.RunStatus.Completed => System.Windows.Media.Brushes.LightGreen,
+                    PSMan.Core.Enums.RunStatus.Succeeded => System.Windows.Media.Brushes.LightGreen,
                     PSMan.Core.Enums.RunStatus.Running   => System.Windows.Media.Brushes.SkyBlue,
                     PSMan.Core.Enums.RunStatus.Failed    => System.Windows.Media.Brushes.Salmon,
-                    PSMan.Core.Enums.RunStatus.Partial   => System.Windows.Media.Brushes.Orange,
+                    PSMan.Core.Enums.RunStatus.TimedOut  => System.Windows.Media.Brushes.Orange,
                     PSMan.Core.Enums.RunStatus.Pending   => System.Windows.Media.Brushes.LightGray,
                     PSMan.Core.Enums.RunStatus.Cancelled => System.Windows.Media.Brushes.MediumPurple,
                     _                        => System.Windows.Media.Brushes.White

@@ -309,7 +309,7 @@ public class ScriptEditorViewModel : ObservableObject
                     Type = TriggerType,
                     CronExpression = TriggerType == TriggerType.Cron ? CronExpression : null,
                     IntervalSeconds = TriggerType == TriggerType.Interval ? IntervalSeconds : null,
-                    RunAt = TriggerType == TriggerType.OneTime ? RunAt : null,
+                    RunAt = TriggerType == TriggerType.OneShot ? RunAt : null,
                     IsEnabled = TriggerEnabled
                 });
             }

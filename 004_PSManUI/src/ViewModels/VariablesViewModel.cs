@@ -231,7 +231,7 @@ namespace PSMan.UI.ViewModels
             _editingScriptVar = false;
             EditName         = SelectedGlobal.Name;
             // Credential values are never put into the form; the field starts empty.
-            EditValue        = SelectedGlobal.Type == VariableType.Credential ? string.Empty : SelectedGlobal.Value;
+            EditValue        = SelectedGlobal.Type == VariableType.Secret ? string.Empty : SelectedGlobal.Value;
             EditDescription  = SelectedGlobal.Description;
             EditType         = SelectedGlobal.Type;
             EditEnabled      = SelectedGlobal.IsEnabled;
@@ -262,7 +262,7 @@ namespace PSMan.UI.ViewModels
             _isNewVariable    = false;
             _editingScriptVar = true;
             EditName         = SelectedScriptVariable.Name;
-            EditValue        = SelectedScriptVariable.Type == VariableType.Credential ? string.Empty : SelectedScriptVariable.Value;
+            EditValue        = SelectedScriptVariable.Type == VariableType.Secret ? string.Empty : SelectedScriptVariable.DefaultValue;
             EditDescription  = SelectedScriptVariable.Description;
             EditType         = SelectedScriptVariable.Type;
             EditEnabled      = SelectedScriptVariable.IsEnabled;

@@ -2,6 +2,15 @@ using PSMan.Core.Ipc.Dtos;
 
 namespace PSMan.Core.Ipc.Commands;
 
+/// <summary>What clients see of a credential profile: never its password.</summary>
+public class CredentialProfileSummaryDto
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string Domain { get; set; } = string.Empty;
+    public string Username { get; set; } = string.Empty;
+}
+
 public class GetCredentialsResponse
 {
     public List<CredentialProfileSummaryDto> Credentials { get; set; } = [];
@@ -24,6 +33,15 @@ public class GetCredentialResponse
 }
 
 #endregion
+
+public class CreateCredentialRequest
+{
+    public string Name { get; set; } = string.Empty;
+    public string Domain { get; set; } = string.Empty;
+    public string Username { get; set; } = string.Empty;
+    /// <summary>Plain text on the pipe only; the service stores it encrypted.</summary>
+    public string Password { get; set; } = string.Empty;
+}
 
 public class CreateCredentialResponse
 {

@@ -83,6 +83,17 @@ public class ServiceStatusResponse
 
 #region get-run-history
 
+/// <summary>The filters and paging of RunRepository.GetPagedAsync; Page is 1-based.</summary>
+public class GetRunHistoryRequest
+{
+    public Guid? ScriptId { get; set; }
+    public int Page { get; set; } = 1;
+    public int PageSize { get; set; } = 100;
+    public RunStatus? Status { get; set; }
+    public DateTime? From { get; set; }
+    public DateTime? To { get; set; }
+}
+
 public class GetRunHistoryResponse
 {
     public List<ScriptRunSummaryDto> Runs { get; set; } = [];
@@ -133,6 +144,11 @@ public class GetRunLogContentRequest
     public int? LineLimit { get; set; }
 }
 
+public class GetRunLogContentResponse
+{
+    public string[] Lines { get; set; } = [];
+}
+
 /// <summary>Resets runs left stuck in a running or pending state.</summary>
 public class ResetStuckRunsRequest;
 
@@ -181,6 +197,25 @@ public class GetScriptsResponse
 /// <summary>
 /// Create shares every field with update; update adds the target id.
 /// </summary>
+public class CreateScriptRequest
+{
+    public string Name { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+    public string FilePath { get; set; } = string.Empty;
+    public bool IsEnabled { get; set; } = true;
+    public bool AlertOnFailure { get; set; }
+    public string? AlertEmailOverride { get; set; }
+    public int TimeoutSeconds { get; set; } = 300;
+    /// <summary>0 takes the service's DefaultLogRetentionDays.</summary>
+    public int LogRetentionDays { get; set; }
+    public bool DisallowConcurrentExecution { get; set; } = true;
+    public PowerShellExecutionPolicy ExecutionPolicy { get; set; } = PowerShellExecutionPolicy.Bypass;
+    public string? Tags { get; set; }
+    public Guid? CredentialProfileId { get; set; }
+    public bool AutoRestart { get; set; }
+    public int RestartDelaySeconds { get; set; } = 30;
+}
+
 public class CreateScriptResponse
 {
     public ScriptDto Script { get; set; } = null!;
@@ -260,6 +295,24 @@ public class GetSettingsResponse
     public AppSettings Settings { get; set; } = null!;
 }
 
+/// <summary>
+/// An empty SmtpPassword keeps the stored password.
+/// </summary>
+public class UpdateSettingsRequest
+{
+    public string ScriptRootPath { get; set; } = string.Empty;
+    public string LogRootPath { get; set; } = string.Empty;
+    public string? SmtpHost { get; set; }
+    public int SmtpPort { get; set; } = 587;
+    public bool SmtpUseTls { get; set; } = true;
+    public string? SmtpUsername { get; set; }
+    public string? SmtpPassword { get; set; }
+    public string? AlertFromAddress { get; set; }
+    public string? AlertDefaultToAddress { get; set; }
+    public int DefaultLogRetentionDays { get; set; } = 90;
+    public bool PurgeLogsOnStartup { get; set; } = true;
+    public bool PauseAllSchedulesOnStartup { get; set; }
+}
 
 public class UpdateSettingsResponse
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using PSMan.Core.Enums;
 using PSMan.Core.Models;
 
 namespace PSMan.Core.Ipc.Commands;
@@ -12,6 +13,19 @@ public class GetGlobalVariablesResponse
     /// Initialised to an empty list so a response never carries a null collection.
     /// </summary>
     public List<GlobalVariable> Variables { get; set; } = new();
+}
+
+/// <summary>
+/// Id is null for a new variable. An empty Value for a Secret keeps the stored one.
+/// </summary>
+public class SetGlobalVariableRequest
+{
+    public Guid? Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public VariableType Type { get; set; } = VariableType.String;
+    public string Value { get; set; } = string.Empty;
+    public string? Description { get; set; }
+    public bool IsEnabled { get; set; } = true;
 }
 
 public class SetGlobalVariableResponse
@@ -42,6 +56,14 @@ public class GetScriptVariablesRequest
 public class GetScriptVariablesResponse
 {
     public List<ScriptVariable> Variables { get; set; } = new();
+}
+
+/// <summary>
+/// Same rules as <see cref="SetGlobalVariableRequest"/>, for one script's variable.
+/// </summary>
+public class SetScriptVariableRequest : SetGlobalVariableRequest
+{
+    public Guid ScriptId { get; set; }
 }
 
 public class SetScriptVariableResponse

@@ -2,6 +2,14 @@ using System;
 
 namespace PSMan.Core.Ipc.Commands;
 
+public class WatchedLogFileDto
+{
+    public Guid Id { get; set; }
+    public Guid ScriptId { get; set; }
+    public string Label { get; set; } = string.Empty;
+    public string FilePath { get; set; } = string.Empty;
+}
+
 public class GetWatchedLogFilesRequest
 {
     public Guid ScriptId { get; set; }
@@ -13,6 +21,17 @@ public class GetWatchedLogFilesResponse
     /// Initialised to an empty array so a response never carries a null collection.
     /// </summary>
     public WatchedLogFileDto[] Files { get; set; } = [];
+}
+
+/// <summary>
+/// Guid.Empty as Id adds a new entry; any other Id updates that entry.
+/// </summary>
+public class SetWatchedLogFileRequest
+{
+    public Guid Id { get; set; }
+    public Guid ScriptId { get; set; }
+    public string Label { get; set; } = string.Empty;
+    public string FilePath { get; set; } = string.Empty;
 }
 
 public class SetWatchedLogFileResponse
@@ -37,4 +56,10 @@ public class ReadWatchedLogFileRequest
     /// Defaults to 200 lines when the sender gives no count.
     /// </summary>
     public int Lines { get; set; } = 200;
+}
+
+public class ReadWatchedLogFileResponse
+{
+    /// <summary>The last lines of the file, oldest first.</summary>
+    public string[] Lines { get; set; } = [];
 }
