@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using PSMan.Core.Enums;
 
 namespace PSMan.Core.Models;
@@ -6,6 +7,7 @@ public class ScriptVariable
 {
     public Guid Id { get; set; }
     public Guid ScriptId { get; set; }
+    [JsonIgnore]
     public Script Script { get; set; } = null!;
     public string Name { get; set; } = string.Empty;
     public VariableType Type { get; set; } = VariableType.String;

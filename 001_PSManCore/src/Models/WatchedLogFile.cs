@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 namespace PSMan.Core.Models;
 
 /// <summary>
@@ -7,6 +8,7 @@ public class WatchedLogFile
 {
     public Guid Id { get; set; }
     public Guid ScriptId { get; set; }
+    [JsonIgnore]
     public Script Script { get; set; } = null!;
     public string Label { get; set; } = string.Empty;
     public string FilePath { get; set; } = string.Empty;
