@@ -14,7 +14,13 @@ public partial class DiagnosticCheck : ObservableObject
     public CheckStatus Status
     {
         get => _status;
-        set => SetProperty(ref _status, value);
+        set
+        {
+            // StatusIcon and StatusColor follow Status, so bindings to them are told as well.
+            if (!SetProperty(ref _status, value)) return;
+            OnPropertyChanged(nameof(StatusIcon));
+            OnPropertyChanged(nameof(StatusColor));
+        }
     }
 
     private string _detail;

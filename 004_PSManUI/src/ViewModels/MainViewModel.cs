@@ -162,9 +162,14 @@ public class MainViewModel : ObservableObject
         EditScriptCommand = new RelayCommand(() =>
             OpenScriptEditor(ScriptList.SelectedScript?.Id));
 
-        // CanExecute is read from the current selection; the button state only changes when
-        // something raises CanExecuteChanged on this command.
+        // CanExecute is read from the current selection; a change of ScriptList's selection raises
+        // CanExecuteChanged on this command, so the button follows it.
         ShowScriptLogsCommand = new RelayCommand(ShowScriptLogs, () => ScriptList.SelectedScript != null);
+        ScriptList.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(ScriptListViewModel.SelectedScript))
+                ShowScriptLogsCommand.NotifyCanExecuteChanged();
+        };
 
         CurrentView = ScriptList;
     }
