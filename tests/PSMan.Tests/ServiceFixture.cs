@@ -39,10 +39,14 @@ public sealed class ServiceFixture : IAsyncLifetime
         await Task.Delay(500);
     }
 
-    public Task DisposeAsync()
+    private readonly ConcurrentQueue<Guid> _created = new();
+
+    /// <summary>The scripts the tests made go again, so their triggers do not pile up across runs.</summary>
+    public async Task DisposeAsync()
     {
         Push.Stop();
-        return Task.CompletedTask;
+        foreach (var id in _created)
+            await Pipe.SendRawAsync(IpcCommands.DeleteScript, new DeleteScriptRequest { ScriptId = id });
     }
 
     public static string Unique(string name) => $"{name} {Guid.NewGuid():N}"[..(name.Length + 9)];
@@ -60,7 +64,9 @@ public sealed class ServiceFixture : IAsyncLifetime
         await File.WriteAllTextAsync(path, body);
         var request = new CreateScriptRequest { Name = name, FilePath = path };
         configure?.Invoke(request);
-        return (await Send<CreateScriptResponse>(IpcCommands.CreateScript, request)).Script;
+        var script = (await Send<CreateScriptResponse>(IpcCommands.CreateScript, request)).Script;
+        _created.Enqueue(script.Id);
+        return script;
     }
 
     public async Task<ScriptRunDetailDto> WaitForRunAsync(Guid runId, int seconds = 60)
