@@ -72,12 +72,13 @@ public class RunTests(ServiceFixture service)
     [Fact]
     public async Task Cancel_EndsALongRunCancelled_AndTimeoutEndsOneTimedOut()
     {
-        const string forever = "while ($true) { Start-Sleep -Milliseconds 100 }";
+        const string forever = "'started'; while ($true) { Start-Sleep -Milliseconds 100 }";
         var script  = await service.CreateScriptAsync(ServiceFixture.Unique("Run Cancel"), forever);
         var timeout = await service.CreateScriptAsync(ServiceFixture.Unique("Run Timeout"), forever, r => r.TimeoutSeconds = 1);
 
         var runId = await RunNowAsync(script.Id);
-        await Task.Delay(1500);
+        await ServiceFixture.Eventually(() => Task.FromResult(
+            service.Pushes.OfType<PushLogLine>().Any(p => p.RunId == runId && p.Line.EndsWith("started"))));
         var cancel = await service.Send<CancelRunResponse>(IpcCommands.CancelRun, new CancelRunRequest { RunId = runId });
 
         Assert.True(cancel.Cancelled);
@@ -88,7 +89,7 @@ public class RunTests(ServiceFixture service)
     [Fact]
     public async Task AutoRestart_PushesARestart_AndStartsASecondRun()
     {
-        var script = await service.CreateScriptAsync(ServiceFixture.Unique("Run Restart"), "Start-Sleep -Milliseconds 300; 'again'",
+        var script = await service.CreateScriptAsync(ServiceFixture.Unique("Run Restart"), "Start-Sleep -Seconds 2; 'again'",
             r => { r.AutoRestart = true; r.RestartDelaySeconds = 1; });
 
         var firstId = await RunNowAsync(script.Id);
