@@ -6,7 +6,6 @@ namespace PSMan.Core.Enums;
 [Flags]
 public enum DaysOfWeekFlags
 {
-    None      = 0,
     Sunday    = 1,
     Monday    = 2,
     Tuesday   = 4,
