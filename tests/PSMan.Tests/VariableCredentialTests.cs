@@ -94,6 +94,7 @@ public class VariableCredentialTests(ServiceFixture service)
         using var db = ServiceFixture.OpenDb();
         var cred = db.CredentialProfiles.Find(credId)!;
         Assert.Equal((script.Id, true), (cred.LastUsedByScriptId, cred.LastRunSucceeded));
+        await service.Send<DeleteCredentialResponse>(IpcCommands.DeleteCredential, new DeleteCredentialRequest { CredentialId = credId });
     }
 
     [Fact]
@@ -108,6 +109,7 @@ public class VariableCredentialTests(ServiceFixture service)
 
         Assert.False(test.Success);
         Assert.Contains("decrypt", test.FailureReason);
+        await service.Send<DeleteCredentialResponse>(IpcCommands.DeleteCredential, new DeleteCredentialRequest { CredentialId = credId });
     }
 
     [Fact]
