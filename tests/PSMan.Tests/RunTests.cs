@@ -13,9 +13,6 @@ namespace PSMan.Tests;
 [Collection("Service")]
 public class RunTests(ServiceFixture service)
 {
-    private async Task<Guid> RunNowAsync(Guid scriptId) =>
-        (await service.Send<RunScriptNowResponse>(IpcCommands.RunScriptNow, new RunScriptNowRequest { ScriptId = scriptId })).RunId;
-
     private async Task<string[]> ContentAsync(Guid streamId, int? offset = null, int? limit = null) =>
         (await service.Send<GetRunLogContentResponse>(IpcCommands.GetRunLogContent,
             new GetRunLogContentRequest { RunLogStreamId = streamId, LineOffset = offset, LineLimit = limit })).Lines;
@@ -26,7 +23,7 @@ public class RunTests(ServiceFixture service)
         var script = await service.CreateScriptAsync(ServiceFixture.Unique("Run Streams #1"),
             "Write-Output 'out-line'\nWrite-Warning 'warn-line'\nWrite-Error 'err-line'\nWrite-Log Disk 'disk-line'");
 
-        var runId = await RunNowAsync(script.Id);
+        var runId = await service.RunNowAsync(script.Id);
         var run   = await service.WaitForRunAsync(runId);
 
         Assert.Equal(RunStatus.Failed, run.Status);
@@ -55,9 +52,9 @@ public class RunTests(ServiceFixture service)
     {
         var script = await service.CreateScriptAsync(ServiceFixture.Unique("Run Clean"), "1..5 | ForEach-Object { \"line $_\" }");
         var other  = await service.CreateScriptAsync(ServiceFixture.Unique("Run Other"), "'x'");
-        await service.WaitForRunAsync(await RunNowAsync(other.Id));
+        await service.WaitForRunAsync(await service.RunNowAsync(other.Id));
 
-        var run = await service.WaitForRunAsync(await RunNowAsync(script.Id));
+        var run = await service.WaitForRunAsync(await service.RunNowAsync(script.Id));
 
         Assert.Equal(RunStatus.Succeeded, run.Status);
         var output = run.LogStreams.Single(s => s.StreamType == LogStreamType.Output);
@@ -76,14 +73,14 @@ public class RunTests(ServiceFixture service)
         var script  = await service.CreateScriptAsync(ServiceFixture.Unique("Run Cancel"), forever);
         var timeout = await service.CreateScriptAsync(ServiceFixture.Unique("Run Timeout"), forever, r => r.TimeoutSeconds = 1);
 
-        var runId = await RunNowAsync(script.Id);
+        var runId = await service.RunNowAsync(script.Id);
         await ServiceFixture.Eventually(() => Task.FromResult(
             service.Pushes.OfType<PushLogLine>().Any(p => p.RunId == runId && p.Line.EndsWith("started"))));
         var cancel = await service.Send<CancelRunResponse>(IpcCommands.CancelRun, new CancelRunRequest { RunId = runId });
 
         Assert.True(cancel.Cancelled);
         Assert.Equal(RunStatus.Cancelled, (await service.WaitForRunAsync(runId)).Status);
-        Assert.Equal(RunStatus.TimedOut, (await service.WaitForRunAsync(await RunNowAsync(timeout.Id))).Status);
+        Assert.Equal(RunStatus.TimedOut, (await service.WaitForRunAsync(await service.RunNowAsync(timeout.Id))).Status);
     }
 
     [Fact]
@@ -92,7 +89,7 @@ public class RunTests(ServiceFixture service)
         var script = await service.CreateScriptAsync(ServiceFixture.Unique("Run Restart"), "Start-Sleep -Seconds 2; 'again'",
             r => { r.AutoRestart = true; r.RestartDelaySeconds = 1; });
 
-        var firstId = await RunNowAsync(script.Id);
+        var firstId = await service.RunNowAsync(script.Id);
 
         await ServiceFixture.Eventually(() => Task.FromResult(
             service.Pushes.OfType<PushRestartScheduled>().Any(p => p.RunId == firstId && p.DelaySeconds == 1)));
@@ -107,8 +104,8 @@ public class RunTests(ServiceFixture service)
     public async Task Purge_DeletesTheLogFoldersOfRunsPastTheirScriptsRetention()
     {
         var script = await service.CreateScriptAsync(ServiceFixture.Unique("Run Purge"), "'kept for a day'", r => r.LogRetentionDays = 1);
-        var old    = await service.WaitForRunAsync(await RunNowAsync(script.Id));
-        var recent = await service.WaitForRunAsync(await RunNowAsync(script.Id));
+        var old    = await service.WaitForRunAsync(await service.RunNowAsync(script.Id));
+        var recent = await service.WaitForRunAsync(await service.RunNowAsync(script.Id));
         using (var db = ServiceFixture.OpenDb())
             await db.ScriptRuns.Where(r => r.Id == old.Id)
                 .ExecuteUpdateAsync(u => u.SetProperty(r => r.StartedAt, DateTime.UtcNow.AddDays(-3)));
@@ -129,7 +126,7 @@ public class RunTests(ServiceFixture service)
     public async Task ResetStuckRuns_FailsRunsLeftRunning()
     {
         var script = await service.CreateScriptAsync(ServiceFixture.Unique("Run Stuck"), "'x'");
-        var run    = await service.WaitForRunAsync(await RunNowAsync(script.Id));
+        var run    = await service.WaitForRunAsync(await service.RunNowAsync(script.Id));
         using (var db = ServiceFixture.OpenDb())
             await db.ScriptRuns.Where(r => r.Id == run.Id)
                 .ExecuteUpdateAsync(u => u.SetProperty(r => r.Status, RunStatus.Running));

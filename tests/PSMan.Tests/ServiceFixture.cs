@@ -69,6 +69,9 @@ public sealed class ServiceFixture : IAsyncLifetime
         return script;
     }
 
+    public async Task<Guid> RunNowAsync(Guid scriptId) =>
+        (await Send<RunScriptNowResponse>(IpcCommands.RunScriptNow, new RunScriptNowRequest { ScriptId = scriptId })).RunId;
+
     public async Task<ScriptRunDetailDto> WaitForRunAsync(Guid runId, int seconds = 60)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);

@@ -12,8 +12,7 @@ public class VariableCredentialTests(ServiceFixture service)
 {
     private async Task<string[]> RunOutputAsync(Guid scriptId)
     {
-        var runId = (await service.Send<RunScriptNowResponse>(IpcCommands.RunScriptNow, new RunScriptNowRequest { ScriptId = scriptId })).RunId;
-        var run   = await service.WaitForRunAsync(runId);
+        var run   = await service.WaitForRunAsync(await service.RunNowAsync(scriptId));
         var output = run.LogStreams.Single(s => s.StreamType == LogStreamType.Output);
         return (await service.Send<GetRunLogContentResponse>(IpcCommands.GetRunLogContent,
             new GetRunLogContentRequest { RunLogStreamId = output.Id })).Lines;
@@ -87,8 +86,7 @@ public class VariableCredentialTests(ServiceFixture service)
         var credId = await CreateCredentialAsync();
         var script = await service.CreateScriptAsync(ServiceFixture.Unique("Run As"), "'as someone'", r => r.CredentialProfileId = credId);
 
-        var runId = (await service.Send<RunScriptNowResponse>(IpcCommands.RunScriptNow, new RunScriptNowRequest { ScriptId = script.Id })).RunId;
-        var run   = await service.WaitForRunAsync(runId);
+        var run = await service.WaitForRunAsync(await service.RunNowAsync(script.Id));
 
         Assert.Equal((RunStatus.Succeeded, @"CORP\svc-runner", true), (run.Status, run.RunAsUser, run.ImpersonationSucceeded));
         using var db = ServiceFixture.OpenDb();
