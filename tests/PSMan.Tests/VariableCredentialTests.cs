@@ -12,7 +12,7 @@ public class VariableCredentialTests(ServiceFixture service)
 {
     private async Task<string[]> RunOutputAsync(Guid scriptId)
     {
-        var run   = await service.WaitForRunAsync(await service.RunNowAsync(scriptId));
+        var run    = await service.WaitForRunAsync(await service.RunNowAsync(scriptId));
         var output = run.LogStreams.Single(s => s.StreamType == LogStreamType.Output);
         return (await service.Send<GetRunLogContentResponse>(IpcCommands.GetRunLogContent,
             new GetRunLogContentRequest { RunLogStreamId = output.Id })).Lines;
