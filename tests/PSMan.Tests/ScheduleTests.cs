@@ -42,6 +42,21 @@ public class ScheduleTests(ServiceFixture service)
     }
 
     [Fact]
+    public async Task CronTrigger_ThatQuartzRefuses_FailsAndKeepsTheTriggerBefore()
+    {
+        var script = await service.CreateScriptAsync(ServiceFixture.Unique("Cron Bad"), "'x'");
+        await SetTrigger(new SetTriggerRequest { ScriptId = script.Id, CronExpression = "0 0 8 * * ?" });
+
+        var refused = await service.Pipe.SendRawAsync(IpcCommands.SetTrigger,
+            new SetTriggerRequest { ScriptId = script.Id, CronExpression = "every tuesday" });
+
+        Assert.False(refused.Success);
+        Assert.Contains("Illegal characters", refused.ErrorMessage);
+        var kept = (await service.Send<GetTriggerResponse>(IpcCommands.GetTrigger, new GetTriggerRequest { ScriptId = script.Id })).Trigger;
+        Assert.Equal("0 0 8 * * ?", kept!.CronExpression);
+    }
+
+    [Fact]
     public async Task CronTrigger_WithAnEmptyExpression_IsStoredButNotScheduled()
     {
         var script = await service.CreateScriptAsync(ServiceFixture.Unique("Cron Empty"), "'x'");

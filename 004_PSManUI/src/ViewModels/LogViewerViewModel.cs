@@ -112,16 +112,18 @@ namespace PSMan.UI.ViewModels
         {
             var resp     = await _pipe.SendAsync<GetScriptsResponse>("script.list");
             var keepId   = _scriptFilter?.Id ?? Guid.Empty;
+            ScriptSummaryDto keep;
             lock (_sync)
             {
                 Scripts.Clear();
                 Scripts.Add(new ScriptSummaryDto { Id = Guid.Empty, Name = "(All scripts)" });
                 if (resp is not null)
                     foreach (var s in resp.Scripts) Scripts.Add(s);
-                // The backing field is written directly so the rebuild does not reload the history.
-                _scriptFilter = Scripts.FirstOrDefault(s => s.Id == keepId) ?? Scripts[0];
+                keep = Scripts.FirstOrDefault(s => s.Id == keepId) ?? Scripts[0];
             }
-            OnPropertyChanged(nameof(ScriptFilter));
+            // Clearing Scripts makes the bound ComboBox write null into ScriptFilter, so the kept
+            // script goes back through the setter, which reloads its history and watched log files.
+            ScriptFilter = keep;
         }
 
         public async Task LoadRunHistoryAsync()
@@ -215,9 +217,11 @@ namespace PSMan.UI.ViewModels
                 run.Status       = p.FinalStatus;
                 run.CompletedAt  = p.CompletedAt;
                 run.ErrorSummary = p.ErrorSummary;
-                // Replacing the row makes the list show the new status.
+                var wasSelected  = SelectedRun?.Id == p.RunId;
+                // Replacing the row makes the list show the new status; the DataGrid drops the
+                // replaced row from its selection, which writes null into SelectedRun.
                 Runs[index] = run;
-                if (SelectedRun?.Id == p.RunId)
+                if (wasSelected)
                 {
                     _selectedRun = run;
                     OnPropertyChanged(nameof(SelectedRun));
