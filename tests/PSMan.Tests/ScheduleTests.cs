@@ -1,6 +1,7 @@
 using PSMan.Core.Enums;
 using PSMan.Core.Ipc;
 using PSMan.Core.Ipc.Commands;
+using PSMan.Core.Models;
 using Xunit;
 
 namespace PSMan.Tests;
@@ -10,6 +11,9 @@ public class ScheduleTests(ServiceFixture service)
 {
     private Task<SetTriggerResponse> SetTrigger(SetTriggerRequest request) =>
         service.Send<SetTriggerResponse>(IpcCommands.SetTrigger, request);
+
+    private async Task<TriggerDefinition?> TriggerAsync(Guid scriptId) =>
+        (await service.Send<GetTriggerResponse>(IpcCommands.GetTrigger, new GetTriggerRequest { ScriptId = scriptId })).Trigger;
 
     private async Task<List<DateTime>> NextAsync(Guid scriptId, int count = 1) =>
         (await service.Send<GetNextFireTimesResponse>(IpcCommands.GetNextFireTimes,
@@ -37,7 +41,7 @@ public class ScheduleTests(ServiceFixture service)
         var deleted = await service.Send<DeleteTriggerResponse>(IpcCommands.DeleteTrigger, new DeleteTriggerRequest { ScriptId = script.Id });
 
         Assert.True(deleted.Deleted);
-        Assert.Null((await service.Send<GetTriggerResponse>(IpcCommands.GetTrigger, new GetTriggerRequest { ScriptId = script.Id })).Trigger);
+        Assert.Null(await TriggerAsync(script.Id));
         Assert.Empty(await NextAsync(script.Id));
     }
 
@@ -52,7 +56,7 @@ public class ScheduleTests(ServiceFixture service)
 
         Assert.False(refused.Success);
         Assert.Contains("Illegal characters", refused.ErrorMessage);
-        var kept = (await service.Send<GetTriggerResponse>(IpcCommands.GetTrigger, new GetTriggerRequest { ScriptId = script.Id })).Trigger;
+        var kept = await TriggerAsync(script.Id);
         Assert.Equal("0 0 8 * * ?", kept!.CronExpression);
     }
 
@@ -63,7 +67,7 @@ public class ScheduleTests(ServiceFixture service)
 
         await SetTrigger(new SetTriggerRequest { ScriptId = script.Id, CronExpression = "" });
 
-        Assert.NotNull((await service.Send<GetTriggerResponse>(IpcCommands.GetTrigger, new GetTriggerRequest { ScriptId = script.Id })).Trigger);
+        Assert.NotNull(await TriggerAsync(script.Id));
         Assert.Empty(await NextAsync(script.Id));
     }
 
