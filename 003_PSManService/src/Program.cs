@@ -86,12 +86,14 @@ public class Program
             // Seed default settings if needed
             var settingsRepo  = scope.ServiceProvider.GetRequiredService<SettingsRepository>();
             var settings      = await settingsRepo.GetAsync();
-            // Seeding keys on ScriptRootPath alone; if it is set but LogRootPath is empty,
-            // LogRootPath is left as stored and the directory call below receives that value.
-            if (string.IsNullOrEmpty(settings.ScriptRootPath))
+            // Each empty root gets its default, so the directory calls below never receive an empty
+            // path.
+            if (string.IsNullOrEmpty(settings.ScriptRootPath) || string.IsNullOrEmpty(settings.LogRootPath))
             {
-                settings.ScriptRootPath = Path.Combine(PsManDataRoot, "Scripts");
-                settings.LogRootPath    = Path.Combine(PsManDataRoot, "Logs");
+                if (string.IsNullOrEmpty(settings.ScriptRootPath))
+                    settings.ScriptRootPath = Path.Combine(PsManDataRoot, "Scripts");
+                if (string.IsNullOrEmpty(settings.LogRootPath))
+                    settings.LogRootPath    = Path.Combine(PsManDataRoot, "Logs");
                 await settingsRepo.UpdateAsync(settings);
             }
 

@@ -47,9 +47,10 @@ public class EmailAlertService
             return;
         }
 
-        // A per-script override replaces the default; an empty override is not null, so it is then
-        // caught by the check below.
-        var toAddress = script.AlertEmailOverride ?? settings.AlertDefaultToAddress;
+        // A per-script override replaces the default; an empty or blank override falls back to it.
+        var toAddress = string.IsNullOrWhiteSpace(script.AlertEmailOverride)
+            ? settings.AlertDefaultToAddress
+            : script.AlertEmailOverride;
 
         if (string.IsNullOrWhiteSpace(toAddress))
         {
@@ -113,8 +114,8 @@ public class EmailAlertService
         msg.To.Add(MailboxAddress.Parse(to));
         msg.Subject = $"[PSMan] Script Failed: {script.Name}";
 
-        // Format hh wraps at 24 hours: a run of 25h 3m shows as 01:03:00.
-        var duration = run.CompletedAt.HasValue ? (run.CompletedAt.Value - run.StartedAt).ToString(@"hh\:mm\:ss") : "unknown";
+        // Whole hours are counted past 24: a run of 25h 3m shows as 25:03:00.
+        var duration = run.CompletedAt.HasValue ? FormatDuration(run.CompletedAt.Value - run.StartedAt) : "unknown";
         msg.Body = new TextPart("plain")
         {
             Text =
@@ -126,6 +127,8 @@ public class EmailAlertService
         };
         return msg;
     }
+
+    private static string FormatDuration(TimeSpan d) => $"{(int)d.TotalHours:00}:{d:mm\\:ss}";
 
     private static async Task SendAsync(Core.Models.AppSettings s, MimeMessage message)
     {

@@ -79,18 +79,22 @@ public class ScriptRunner
 
     public CancellationToken RegisterRestartLoop(Guid scriptId)
     {
+        // An older loop for the same script stops restarting; it still holds its token, so its
+        // source is cancelled, not disposed.
         if (_restartLoops.TryRemove(scriptId, out var old))
         {
-            old.Dispose();
+            old.Cancel();
         }
         var cts = new CancellationTokenSource();
         _restartLoops[scriptId] = cts;
         return cts.Token;
     }
 
-    public void UnregisterRestartLoop(Guid scriptId)
+    // Removes only the loop's own source, so a newer loop for the same script keeps its own.
+    public void UnregisterRestartLoop(Guid scriptId, CancellationToken loopToken)
     {
-        if (_restartLoops.TryRemove(scriptId, out var cts))
+        if (_restartLoops.TryGetValue(scriptId, out var cts) && cts.Token == loopToken &&
+            _restartLoops.TryRemove(KeyValuePair.Create(scriptId, cts)))
         {
             cts.Dispose();
         }
@@ -144,7 +148,7 @@ public class ScriptRunner
         }
         finally
         {
-            UnregisterRestartLoop(script.Id);
+            UnregisterRestartLoop(script.Id, loopToken);
         }
     }
 
@@ -178,6 +182,16 @@ public class ScriptRunner
         try
         {
             await RunScriptAsync(scope.ServiceProvider, script, run, runCts.Token);
+        }
+        catch (Exception ex)
+        {
+            // A failure before the script's own guarded block (a missing script file, a runspace
+            // that does not open) still ends the run as Failed.
+            run.Status       = RunStatus.Failed;
+            run.CompletedAt  = DateTime.UtcNow;
+            run.ErrorSummary = ex.Message.Length > 500 ? ex.Message[..500] : ex.Message;
+            _logger.LogError(ex, "Run of {ScriptName} failed", script.Name);
+            await runRepo.UpdateAsync(run);
         }
         finally
         {
@@ -530,19 +544,21 @@ public class ScriptRunner
                 param([System.DateTime]$Date,[string]$Format,[string]$UFormat,
                       [string]$DisplayHint,[switch]$AsUTC)
                 $d = if ($PSBoundParameters.ContainsKey('Date')) { $Date } else { [System.DateTime]::Now }
+                if ($AsUTC)   { $d = $d.ToUniversalTime() }
                 if ($Format)  { $d.ToString($Format) }
-                elseif ($UFormat) { $d.ToString() }
+                elseif ($UFormat) { Microsoft.PowerShell.Utility\Get-Date -Date $d -UFormat $UFormat }
                 else { $d }");
         Fn(iss, "Start-Sleep", @"
                 param([Parameter(Position=0)][double]$Seconds=0,[int]$Milliseconds=0)
                 $ms = [int]($Seconds*1000)+$Milliseconds
-                if ($ms -gt 0) { [System.Threading.Thread]::Sleep($ms) }");
+                if ($ms -gt 0) { Microsoft.PowerShell.Utility\Start-Sleep -Milliseconds $ms }");
         Fn(iss, "Test-Path", @"
                 param([Parameter(ValueFromPipeline=$true,Position=0)][string[]]$Path,
                       [string]$PathType='Any',[switch]$IsValid)
                 process {
                     foreach ($p in $Path) {
                         if ($IsValid) { $true; continue }
+                        $p = Resolve-Path $p
                         switch ($PathType) {
                             'Leaf'      { [System.IO.File]::Exists($p) }
                             'Container' { [System.IO.Directory]::Exists($p) }
@@ -569,11 +585,13 @@ public class ScriptRunner
                 $r");
         Fn(iss, "Resolve-Path", @"
                 param([Parameter(ValueFromPipeline=$true,Position=0)][string]$Path,[switch]$Relative)
-                process { [System.IO.Path]::GetFullPath($Path) }");
+                # Relative to this runspace's location, which Set-Location keeps apart from other runs.
+                process { if ($Path) { [System.IO.Path]::GetFullPath($Path,$PWD.ProviderPath) } }");
         Fn(iss, "Get-Item", @"
                 param([Parameter(ValueFromPipeline=$true,Position=0)][string[]]$Path,[switch]$Force)
                 process {
                     foreach ($p in $Path) {
+                        $p = Resolve-Path $p
                         if      ([System.IO.File]::Exists($p))      { [System.IO.FileInfo]::new($p) }
                         elseif  ([System.IO.Directory]::Exists($p)) { [System.IO.DirectoryInfo]::new($p) }
                     }
@@ -583,6 +601,7 @@ public class ScriptRunner
                       [switch]$Recurse,[switch]$File,[switch]$Directory,[switch]$Force,
                       [string[]]$Include,[string[]]$Exclude)
                 $dir = if ([string]::IsNullOrEmpty($Path)) { '.' } else { $Path }
+                $dir = Resolve-Path $dir
                 $opt = if ($Recurse) { [System.IO.SearchOption]::AllDirectories } `
                        else          { [System.IO.SearchOption]::TopDirectoryOnly }
                 try {
@@ -592,10 +611,11 @@ public class ScriptRunner
                     if (!$Directory) {
                         foreach ($f in [System.IO.Directory]::GetFiles($dir,$Filter,$opt)) {
                             [System.IO.FileInfo]::new($f) } }
-                } catch { }");
+                } catch { Write-Error $_ }");
         Fn(iss, "New-Item", @"
                 param([Parameter(Position=0)][string]$Path,[string]$ItemType='File',
                       [object]$Value,[switch]$Force)
+                $Path = Resolve-Path $Path
                 if ($ItemType -in 'Directory','d') {
                     [System.IO.Directory]::CreateDirectory($Path) | Out-Null
                     [System.IO.DirectoryInfo]::new($Path)
@@ -612,6 +632,7 @@ public class ScriptRunner
                       [switch]$Recurse,[switch]$Force)
                 process {
                     foreach ($p in $Path) {
+                        $p = Resolve-Path $p
                         if      ([System.IO.Directory]::Exists($p)) { [System.IO.Directory]::Delete($p,$Recurse) }
                         elseif  ([System.IO.File]::Exists($p))      { [System.IO.File]::Delete($p) }
                     }
@@ -619,6 +640,7 @@ public class ScriptRunner
         Fn(iss, "Copy-Item", @"
                 param([Parameter(Position=0)][string]$Path,[Parameter(Position=1)][string]$Destination,
                       [switch]$Recurse,[switch]$Force,[switch]$Container)
+                $Path = Resolve-Path $Path; $Destination = Resolve-Path $Destination
                 if ([System.IO.Directory]::Exists($Path) -and $Recurse) {
                     foreach ($f in [System.IO.Directory]::GetFiles(
                             $Path,'*',[System.IO.SearchOption]::AllDirectories)) {
@@ -637,6 +659,7 @@ public class ScriptRunner
         Fn(iss, "Move-Item", @"
                 param([Parameter(Position=0)][string]$Path,[Parameter(Position=1)][string]$Destination,
                       [switch]$Force)
+                $Path = Resolve-Path $Path; $Destination = Resolve-Path $Destination
                 if ([System.IO.Directory]::Exists($Path)) {
                     [System.IO.Directory]::Move($Path,$Destination)
                 } elseif ([System.IO.File]::Exists($Path)) {
@@ -647,6 +670,7 @@ public class ScriptRunner
         Fn(iss, "Rename-Item", @"
                 param([Parameter(Position=0)][string]$Path,[Parameter(Position=1)][string]$NewName,
                       [switch]$Force)
+                $Path = Resolve-Path $Path
                 $dest = [System.IO.Path]::Combine([System.IO.Path]::GetDirectoryName($Path),$NewName)
                 if      ([System.IO.File]::Exists($Path))      { [System.IO.File]::Move($Path,$dest) }
                 elseif  ([System.IO.Directory]::Exists($Path)) { [System.IO.Directory]::Move($Path,$dest) }");
@@ -654,6 +678,7 @@ public class ScriptRunner
                 param([Parameter(ValueFromPipeline=$true,Position=0)][string]$Path,
                       [int]$TotalCount=0,[int]$Tail=0,[switch]$Raw)
                 process {
+                    $Path = Resolve-Path $Path
                     if ($Raw) { [System.IO.File]::ReadAllText($Path) }
                     else {
                         $lines = [System.IO.File]::ReadAllLines($Path)
@@ -667,16 +692,17 @@ public class ScriptRunner
                       [Parameter(ValueFromPipeline=$true,Position=1)][object]$Value,
                       [switch]$NoNewline)
                 begin { $buf=[System.Collections.Generic.List[string]]::new() }
-                process { $buf.Add([string]$Value) }
-                end { [System.IO.File]::WriteAllLines($Path,$buf) }");
+                process { foreach ($v in $Value) { $buf.Add([string]$v) } }
+                end { [System.IO.File]::WriteAllLines((Resolve-Path $Path),$buf) }");
         Fn(iss, "Add-Content", @"
                 param([Parameter(Position=0)][string]$Path,
                       [Parameter(ValueFromPipeline=$true,Position=1)][object]$Value)
-                process { [System.IO.File]::AppendAllText($Path,[string]$Value+[System.Environment]::NewLine) }");
-        Fn(iss, "Get-Location", "param() [System.IO.Directory]::GetCurrentDirectory()");
+                process { foreach ($v in $Value) { [System.IO.File]::AppendAllText((Resolve-Path $Path),[string]$v+[System.Environment]::NewLine) } }");
+        Fn(iss, "Get-Location", "param() $PWD.ProviderPath");
         Fn(iss, "Set-Location", @"
                 param([Parameter(Position=0)][string]$Path,[switch]$PassThru)
-                [System.IO.Directory]::SetCurrentDirectory($Path)
+                # The runspace's own location: the process's directory is shared by every run and the service.
+                [void]$ExecutionContext.SessionState.Path.SetLocation($Path)
                 if ($PassThru) { $Path }");
         Fn(iss, "Where-Object", @"
                 [CmdletBinding()]
@@ -752,9 +778,11 @@ public class ScriptRunner
                     $p = if ($Property) { $Property[0] } else { $null }
                     [System.Array]::Sort($arr,[System.Comparison[object]]{
                         param($a,$b)
-                        $av = if ($p) { [string]($a.$p) } else { [string]$a }
-                        $bv = if ($p) { [string]($b.$p) } else { [string]$b }
-                        [string]::Compare($av,$bv,[System.StringComparison]::OrdinalIgnoreCase)
+                        $av = if ($p) { $a.$p } else { $a }
+                        $bv = if ($p) { $b.$p } else { $b }
+                        # Numbers compare as numbers; values that cannot be compared fall back to text.
+                        try   { [System.Management.Automation.LanguagePrimitives]::Compare($av,$bv,$true) }
+                        catch { [string]::Compare([string]$av,[string]$bv,[System.StringComparison]::OrdinalIgnoreCase) }
                     })
                     if ($Descending) { [System.Array]::Reverse($arr) }
                     $arr
@@ -773,7 +801,7 @@ public class ScriptRunner
                     if ($Sum -or $Average -or $Maximum -or $Minimum -or $AllStats) {
                         $s=0.0; $max=[double]::MinValue; $min=[double]::MaxValue
                         foreach ($item in $items) {
-                            $v = [double](if ($Property) { $item.$Property } else { $item })
+                            $v = [double]$(if ($Property) { $item.$Property } else { $item })
                             $s+=$v
                             if ($v -gt $max) { $max=$v }
                             if ($v -lt $min) { $min=$v }
@@ -814,9 +842,7 @@ public class ScriptRunner
                 process { $items.Add($InputObject) }
                 end {
                     $obj = if ($items.Count -eq 1) { $items[0] } else { $items.ToArray() }
-                    $opts=[System.Text.Json.JsonSerializerOptions]::new()
-                    $opts.WriteIndented=!$Compress
-                    [System.Text.Json.JsonSerializer]::Serialize($obj,$opts)
+                    Microsoft.PowerShell.Utility\ConvertTo-Json -InputObject $obj -Depth $Depth -Compress:$Compress -EnumsAsStrings:$EnumsAsStrings
                 }");
         Fn(iss, "ConvertFrom-Json", @"
                 param([Parameter(ValueFromPipeline=$true,Position=0)][string]$InputObject,
@@ -862,6 +888,7 @@ public class ScriptRunner
                 begin { $buf=[System.Collections.Generic.List[string]]::new() }
                 process { $buf.Add([string]$InputObject) }
                 end {
+                    $FilePath = Resolve-Path $FilePath
                     if ($Append) { foreach ($l in $buf) { [System.IO.File]::AppendAllText($FilePath,$l+[System.Environment]::NewLine) } }
                     else { [System.IO.File]::WriteAllLines($FilePath,$buf) }
                 }");
@@ -1021,9 +1048,10 @@ public class ScriptRunner
                       [Parameter(Position=1)][string[]]$ArgumentList,
                       [string]$WorkingDirectory,[switch]$Wait,[switch]$NoNewWindow,
                       [switch]$PassThru,[switch]$UseShellExecute,[string]$Verb)
+                if (Test-Path $FilePath -PathType Leaf) { $FilePath = Resolve-Path $FilePath }
                 $psi=[System.Diagnostics.ProcessStartInfo]::new($FilePath)
                 if ($ArgumentList)     { $psi.Arguments=[string]::Join(' ',$ArgumentList) }
-                if ($WorkingDirectory) { $psi.WorkingDirectory=$WorkingDirectory }
+                $psi.WorkingDirectory = if ($WorkingDirectory) { Resolve-Path $WorkingDirectory } else { $PWD.ProviderPath }
                 $psi.UseShellExecute = [bool]$UseShellExecute
                 $p=[System.Diagnostics.Process]::Start($psi)
                 if ($Wait -and $p)     { $p.WaitForExit() }
@@ -1053,7 +1081,7 @@ public class ScriptRunner
                 process {
                     $ptr = [System.Runtime.InteropServices.Marshal]::SecureStringToGlobalAllocUnicode($SecureString)
                     try {
-                        [System.Runtime.InteropServices.Marshal]::PtrToStringUni($ptr)
+                        [PSMan.Core.Crypto.DpapiEncryptor]::Encrypt([System.Runtime.InteropServices.Marshal]::PtrToStringUni($ptr))
                     } finally {
                         [System.Runtime.InteropServices.Marshal]::ZeroFreeGlobalAllocUnicode($ptr)
                     }
@@ -1094,7 +1122,9 @@ public class ScriptRunner
                     [System.Activator]::CreateInstance($type)
                 }
                 if ($Property) {
-                    foreach ($k in $Property.Keys) { $obj.$k = $Property[$k] }
+                    foreach ($k in $Property.Keys) {
+                        if ($obj.PSObject.Properties[$k]) { $obj.$k = $Property[$k] }
+                        else { $obj.PSObject.Properties.Add([System.Management.Automation.PSNoteProperty]::new($k,$Property[$k])) } }
                 }
                 $obj");
     }

@@ -23,7 +23,7 @@ public class WriteLogHelper : IDisposable
                 [Parameter(Mandatory, Position=1)] [string]$Message,
                 [ValidateSet('Info','Warning','Error')] [string]$Level = 'Info'
             )
-            $timestamp = (Get-Date -Format 'yyyy-MM-ddTHH:mm:ss.fffZ')
+            $timestamp = (Get-Date -AsUTC -Format 'yyyy-MM-ddTHH:mm:ss.fffZ')
             $line = "$timestamp [$Level] $Message"
             try {
                 $__PSManLogWriter.WriteLine("$Label`t$line")

@@ -21,6 +21,8 @@ public class PipeServer
     // Single push pipe — kept open for the lifetime of the client connection.
     private StreamWriter? _pushWriter;
     private readonly ConcurrentQueue<string> _pushQueue = new();
+    // Every run's pushes and the push loop share the one writer, so one line goes out at a time.
+    private readonly SemaphoreSlim _pushLock = new(1, 1);
     private string? _pipeName;
 
     public PipeServer(
@@ -130,12 +132,12 @@ public class PipeServer
 
                     // Drain any messages queued while we were disconnected.
                     while (_pushQueue.TryDequeue(out var queued))
-                        await writer.WriteLineAsync(queued);
+                        await WriteLineLockedAsync(writer, queued);
 
                     while (!ct.IsCancellationRequested && pipe.IsConnected)
                     {
                         if (_pushQueue.TryDequeue(out var msg))
-                            await writer.WriteLineAsync(msg);
+                            await WriteLineLockedAsync(writer, msg);
                         else
                             await Task.Delay(100, ct);
                     }
@@ -173,11 +175,18 @@ public class PipeServer
 
         if (_pushWriter is not null)
         {
-            try { await _pushWriter.WriteLineAsync(json); return; }
+            try { await WriteLineLockedAsync(_pushWriter, json); return; }
             catch { _pushWriter = null; } // fall through to queue
         }
 
         if (_pushQueue.Count < 500) _pushQueue.Enqueue(json);
+    }
+
+    private async Task WriteLineLockedAsync(StreamWriter writer, string line)
+    {
+        await _pushLock.WaitAsync();
+        try { await writer.WriteLineAsync(line); }
+        finally { _pushLock.Release(); }
     }
 
     public Task PushRunStartedAsync(ScriptRun run, string scriptName)

@@ -13,7 +13,7 @@ namespace PSMan.Service.Logging;
 
 /// <summary>
 /// Writes all log output for a single script run to disk via direct file I/O.
-/// Folder layout: {LogRootPath}/{scriptSlug}/{date}/run-{guid4}/
+/// Folder layout: {LogRootPath}/{scriptSlug}/{date}/run-{guid}/
 ///   output.log  error.log  warning.log  info.log
 ///   named/{label}.log   (numbered output – each distinct label gets its own file)
 /// </summary>
@@ -28,15 +28,15 @@ public class RunLogWriter
 
     /// <summary>
     /// Resolves the per-run log folder.
-    /// Returns the relative folder portion: {scriptSlug}/{date}/run-{guid4}
+    /// Returns the relative folder portion: {scriptSlug}/{date}/run-{guid}
     /// </summary>
     public string ResolveRunFolder(string scriptSlug)
     {
         // The date is UTC, so a run near midnight can land in a folder dated differently from
         // local time.
         var date = DateTime.UtcNow.ToString("yyyy-MM-dd");
-        // Four hex digits of a new Guid, giving 16^4 = 65,536 possible suffixes.
-        var runSuffix = Guid.NewGuid().ToString("N")[..4];
+        // A whole new Guid, so runs of one script on one day never share a folder.
+        var runSuffix = Guid.NewGuid().ToString("N");
         return Path.Combine(scriptSlug, date, $"run-{runSuffix}");
     }
 

@@ -163,7 +163,7 @@ public class ScriptJob : IJob
         }
         finally
         {
-            runner.UnregisterRestartLoop(scriptId);
+            runner.UnregisterRestartLoop(scriptId, loopToken);
         }
     }
 }
