@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PSMan.Core.Enums;
@@ -21,8 +20,6 @@ namespace PSMan.UI.ViewModels
     {
         // ── Fields ────────────────────────────────────────────────────────────
         private readonly PipeClient  _pipe;
-        /// <summary>Guards the collections, which MainViewModel may refresh from a pool thread.</summary>
-        private readonly object      _sync = new();
         private ScriptSummaryDto?    _scriptFilter;
         private ScriptRunSummaryDto? _selectedRun;
         private RunLogStreamDto?     _selectedStream;
@@ -97,8 +94,6 @@ namespace PSMan.UI.ViewModels
         public LogViewerViewModel(PipeClient pipe)
         {
             _pipe = pipe;
-            BindingOperations.EnableCollectionSynchronization(Scripts, _sync);
-            BindingOperations.EnableCollectionSynchronization(Runs, _sync);
 
             RefreshCommand            = new AsyncRelayCommand(LoadRunHistoryAsync);
             CancelRunCommand          = new AsyncRelayCommand(CancelRunAsync,
@@ -112,15 +107,11 @@ namespace PSMan.UI.ViewModels
         {
             var resp     = await _pipe.SendAsync<GetScriptsResponse>("script.list");
             var keepId   = _scriptFilter?.Id ?? Guid.Empty;
-            ScriptSummaryDto keep;
-            lock (_sync)
-            {
-                Scripts.Clear();
-                Scripts.Add(new ScriptSummaryDto { Id = Guid.Empty, Name = "(All scripts)" });
-                if (resp is not null)
-                    foreach (var s in resp.Scripts) Scripts.Add(s);
-                keep = Scripts.FirstOrDefault(s => s.Id == keepId) ?? Scripts[0];
-            }
+            Scripts.Clear();
+            Scripts.Add(new ScriptSummaryDto { Id = Guid.Empty, Name = "(All scripts)" });
+            if (resp is not null)
+                foreach (var s in resp.Scripts) Scripts.Add(s);
+            var keep = Scripts.FirstOrDefault(s => s.Id == keepId) ?? Scripts[0];
             // Clearing Scripts makes the bound ComboBox write null into ScriptFilter, so the kept
             // script goes back through the setter, which reloads its history and watched log files.
             ScriptFilter = keep;
@@ -131,12 +122,9 @@ namespace PSMan.UI.ViewModels
             var scriptId = _scriptFilter is { } f && f.Id != Guid.Empty ? f.Id : (Guid?)null;
             var resp = await _pipe.SendAsync<GetRunHistoryResponse>("run.history",
                 new GetRunHistoryRequest { ScriptId = scriptId });
-            lock (_sync)
-            {
-                Runs.Clear();
-                if (resp is not null)
-                    foreach (var r in resp.Runs) Runs.Add(r);
-            }
+            Runs.Clear();
+            if (resp is not null)
+                foreach (var r in resp.Runs) Runs.Add(r);
             StatusMessage = resp is null ? "Not connected." : $"{resp.TotalCount} run(s)";
         }
 
@@ -199,8 +187,7 @@ namespace PSMan.UI.ViewModels
         public void OnRunStarted(PushRunStarted p)
         {
             if (!Shows(p.ScriptId)) return;
-            lock (_sync)
-                Runs.Insert(0, new ScriptRunSummaryDto
+            Runs.Insert(0, new ScriptRunSummaryDto
                 {
                     Id = p.RunId, ScriptId = p.ScriptId, ScriptName = p.ScriptName, Status = RunStatus.Running,
                     TriggerSource = p.TriggerSource, StartedAt = p.StartedAt
@@ -209,25 +196,22 @@ namespace PSMan.UI.ViewModels
 
         public void OnRunCompleted(PushRunCompleted p)
         {
-            lock (_sync)
+            var index = Runs.ToList().FindIndex(r => r.Id == p.RunId);
+            if (index < 0) return;
+            var run = Runs[index];
+            run.Status       = p.FinalStatus;
+            run.CompletedAt  = p.CompletedAt;
+            run.ErrorSummary = p.ErrorSummary;
+            var wasSelected  = SelectedRun?.Id == p.RunId;
+            // Replacing the row makes the list show the new status; the DataGrid drops the
+            // replaced row from its selection, which writes null into SelectedRun.
+            Runs[index] = run;
+            if (wasSelected)
             {
-                var index = Runs.ToList().FindIndex(r => r.Id == p.RunId);
-                if (index < 0) return;
-                var run = Runs[index];
-                run.Status       = p.FinalStatus;
-                run.CompletedAt  = p.CompletedAt;
-                run.ErrorSummary = p.ErrorSummary;
-                var wasSelected  = SelectedRun?.Id == p.RunId;
-                // Replacing the row makes the list show the new status; the DataGrid drops the
-                // replaced row from its selection, which writes null into SelectedRun.
-                Runs[index] = run;
-                if (wasSelected)
-                {
-                    _selectedRun = run;
-                    OnPropertyChanged(nameof(SelectedRun));
-                    CancelRunCommand.NotifyCanExecuteChanged();
-                    _ = LoadStreamsAsync();
-                }
+                _selectedRun = run;
+                OnPropertyChanged(nameof(SelectedRun));
+                CancelRunCommand.NotifyCanExecuteChanged();
+                _ = LoadStreamsAsync();
             }
         }
 

@@ -130,12 +130,13 @@ public class MainViewModel : ObservableObject
 
         ConnectCommand = new AsyncRelayCommand(ConnectAsync);
         ShowScriptsCommand = new RelayCommand(() => CurrentView = ScriptList);
-        ShowLogsCommand = new RelayCommand(() =>
+        ShowLogsCommand = new AsyncRelayCommand(async () =>
         {
             CurrentView = LogViewer;
-            // The continuation runs on a thread-pool thread, and run history is loaded only after
-            // the script list has finished loading, whether or not that load succeeded.
-            LogViewer.LoadScriptsAsync().ContinueWith(_ => LogViewer.LoadRunHistoryAsync());
+            // Both loads stay on the UI thread, and the command observes them; run history is
+            // loaded only after the script list has finished loading.
+            await LogViewer.LoadScriptsAsync();
+            await LogViewer.LoadRunHistoryAsync();
         });
         ShowCredentialsCommand = new RelayCommand(() =>
         {

@@ -101,14 +101,16 @@ namespace PSMan.UI.ViewModels
 
         private async Task RunNowAsync()
         {
-            // With no selection the command does nothing.
-            if (SelectedScript == null) return;
-            StatusMessage = $"Starting {SelectedScript.Name}...";
+            // With no selection the command does nothing. The script is kept, since a refresh or a
+            // new selection during the request changes SelectedScript.
+            var script = SelectedScript;
+            if (script == null) return;
+            StatusMessage = $"Starting {script.Name}...";
             var result = await _pipe.SendAsync<RunScriptNowResponse>("script.run",
-                new RunScriptNowRequest { ScriptId = SelectedScript.Id, StreamLogs = true });
+                new RunScriptNowRequest { ScriptId = script.Id, StreamLogs = true });
             // A null reply is the only failure signal here. Any non-null response counts as
             // started, whatever its content.
-            StatusMessage = result != null ? $"{SelectedScript.Name} — started" : $"{SelectedScript.Name} — failed to start";
+            StatusMessage = result != null ? $"{script.Name} — started" : $"{script.Name} — failed to start";
         }
 
         private async Task DeleteAsync()

@@ -15,7 +15,7 @@ namespace PSMan.UI.ViewModels
     /// <summary>
     /// View model for the variables page: one list of global variables and, per chosen script, a
     /// list of that script's variables, sharing a single edit form whose target is set by
-    /// _editingScriptVar and _isNewVariable.
+    /// _editingScriptVar, _isNewVariable and the ids kept when the form opens.
     /// </summary>
     public class VariablesViewModel : ObservableObject
     {
@@ -36,6 +36,12 @@ namespace PSMan.UI.ViewModels
         /// "var.script.set" or "var.global.set" command.
         /// </summary>
         private bool                 _editingScriptVar;
+        /// <summary>
+        /// The edited variable and its script, kept when the form opens, so a selection that changes
+        /// while it is open does not change what Save writes.
+        /// </summary>
+        private Guid?                _editingId;
+        private Guid                 _editingScriptId;
 
         // ── Collections ───────────────────────────────────────────────────────
         public ObservableCollection<GlobalVariable>   Globals         { get; } = new();
@@ -74,6 +80,7 @@ namespace PSMan.UI.ViewModels
                     _ = LoadScriptVariablesAsync();
                 else
                     ScriptVariables.Clear();
+                NewScriptVarCommand.NotifyCanExecuteChanged();
             }
         }
 
@@ -153,8 +160,8 @@ namespace PSMan.UI.ViewModels
             DeleteCommand     = new AsyncRelayCommand(DeleteGlobalAsync, () => SelectedGlobal is not null);
             CancelEditCommand = new RelayCommand(CancelEdit);
 
-            // True only for a selected real script; it is re-evaluated in
-            // LoadScriptVariablesAsync, since the SelectedScriptFilter setter does not notify it.
+            // True only for a selected real script; the SelectedScriptFilter setter and
+            // RefreshScriptsAsync re-evaluate it.
             NewScriptVarCommand    = new RelayCommand(BeginNewScriptVar,    () => SelectedScriptFilter?.Id != Guid.Empty && SelectedScriptFilter != null);
             EditScriptVarCommand   = new RelayCommand(BeginEditScriptVar,   () => SelectedScriptVariable is not null);
             DeleteScriptVarCommand = new AsyncRelayCommand(DeleteScriptVariableAsync, () => SelectedScriptVariable is not null);
@@ -195,6 +202,7 @@ namespace PSMan.UI.ViewModels
             // Scripts.Clear().
             _selectedScriptFilter = Scripts[0];
             OnPropertyChanged(nameof(SelectedScriptFilter));
+            NewScriptVarCommand.NotifyCanExecuteChanged();
         }
 
         private async Task LoadScriptVariablesAsync()
@@ -229,6 +237,7 @@ namespace PSMan.UI.ViewModels
             if (SelectedGlobal is null) return;
             _isNewVariable    = false;
             _editingScriptVar = false;
+            _editingId        = SelectedGlobal.Id;
             EditName         = SelectedGlobal.Name;
             // Credential values are never put into the form; the field starts empty.
             EditValue        = SelectedGlobal.Type == VariableType.Secret ? string.Empty : SelectedGlobal.Value;
@@ -252,6 +261,7 @@ namespace PSMan.UI.ViewModels
         {
             _isNewVariable    = true;
             _editingScriptVar = true;
+            _editingScriptId  = SelectedScriptFilter!.Id;
             ClearEditFields();
             IsEditing = true;
         }
@@ -261,6 +271,8 @@ namespace PSMan.UI.ViewModels
             if (SelectedScriptVariable is null) return;
             _isNewVariable    = false;
             _editingScriptVar = true;
+            _editingId        = SelectedScriptVariable.Id;
+            _editingScriptId  = SelectedScriptVariable.ScriptId;
             EditName         = SelectedScriptVariable.Name;
             EditValue        = SelectedScriptVariable.Type == VariableType.Secret ? string.Empty : SelectedScriptVariable.DefaultValue;
             EditDescription  = SelectedScriptVariable.Description;
@@ -287,8 +299,8 @@ namespace PSMan.UI.ViewModels
             {
                 await _pipe.SendRawAsync("var.script.set", new SetScriptVariableRequest
                 {
-                    Id          = _isNewVariable ? null : SelectedScriptVariable?.Id,
-                    ScriptId    = SelectedScriptFilter!.Id,
+                    Id          = _isNewVariable ? null : _editingId,
+                    ScriptId    = _editingScriptId,
                     Name        = EditName,
                     Type        = EditType,
                     Value       = EditValue,
@@ -302,7 +314,7 @@ namespace PSMan.UI.ViewModels
             {
                 await _pipe.SendRawAsync("var.global.set", new SetGlobalVariableRequest
                 {
-                    Id          = _isNewVariable ? null : SelectedGlobal?.Id,
+                    Id          = _isNewVariable ? null : _editingId,
                     Name        = EditName,
                     Type        = EditType,
                     Value       = EditValue,

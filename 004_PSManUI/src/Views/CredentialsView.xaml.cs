@@ -9,8 +9,12 @@ public partial class CredentialsView : UserControl
     public CredentialsView()
     {
         InitializeComponent();
-        // Each DataContext change subscribes the newly assigned view model.
-        DataContextChanged += (_, _) => SubscribeToVm();
+        // Each DataContext change leaves the old view model and subscribes the newly assigned one.
+        DataContextChanged += (_, e) =>
+        {
+            if (e.OldValue is CredentialsViewModel old) old.PropertyChanged -= OnVmPropertyChanged;
+            SubscribeToVm();
+        };
     }
 
     private void SubscribeToVm()

@@ -9,7 +9,11 @@ public partial class ServiceLogView : UserControl
     public ServiceLogView()
     {
         InitializeComponent();
-        DataContextChanged += (_, _) => SubscribeVm();
+        DataContextChanged += (_, e) =>
+        {
+            if (e.OldValue is ServiceLogViewModel old) old.Lines.CollectionChanged -= OnLinesChanged;
+            SubscribeVm();
+        };
     }
 
     private void SubscribeVm()
