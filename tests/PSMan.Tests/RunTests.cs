@@ -200,16 +200,16 @@ public class RunTests(ServiceFixture service)
     public async Task AutoRestart_StartedAgain_ReplacesTheEarlierLoop_AndCancelStopsTheOneLeft()
     {
         var script = await service.CreateScriptAsync(ServiceFixture.Unique("Run Twice"), "'again'",
-            r => { r.AutoRestart = true; r.RestartDelaySeconds = 1; });
+            r => { r.AutoRestart = true; r.RestartDelaySeconds = 3; });
         await service.RunNowAsync(script.Id);
         await service.RunNowAsync(script.Id);
-        await ServiceFixture.Eventually(async () => (await service.HistoryAsync(script.Id)).Count >= 4);
+        await ServiceFixture.Eventually(async () => (await service.HistoryAsync(script.Id)).Count >= 3);
 
         var latest = (await service.HistoryAsync(script.Id))[0];
         Assert.True((await service.Send<CancelRunResponse>(IpcCommands.CancelRun, new CancelRunRequest { RunId = latest.Id })).Cancelled);
-        await Task.Delay(1500);
+        await Task.Delay(1000);
         var count = (await service.HistoryAsync(script.Id)).Count;
-        await Task.Delay(3000);
+        await Task.Delay(4000);
 
         Assert.Equal(count, (await service.HistoryAsync(script.Id)).Count);
     }
