@@ -10,7 +10,7 @@ namespace PSMan.Service.Execution;
 
 /// <summary>
 /// Provides an impersonation context for running PowerShell
-/// under a credential account (P11-02, P11-03).
+/// under a credential account.
 ///
 /// If the context could not be established, code runs directly
 /// without impersonation.
