@@ -36,7 +36,7 @@ public class DiscoveredWatchedLog
 /// </summary>
 public static class ScriptVariableDiscovery
 {
-    private static readonly Regex _line = new(
+    private static readonly Regex _variableLine = new(
         @"^\s*#\s*PSMan-Variable\s*:\s*(.+)$",
         RegexOptions.IgnoreCase);
 
@@ -56,7 +56,7 @@ public static class ScriptVariableDiscovery
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var raw in File.ReadLines(filePath))
         {
-            var match = _line.Match(raw);
+            var match = _variableLine.Match(raw);
             if (!match.Success) continue;
 
             // Name [type] [default] — default is empty when omitted; default may contain spaces.

@@ -110,14 +110,14 @@ namespace PSMan.UI.Converters
         public object Convert(object[] values, Type t, object param, CultureInfo c)
         {
             if (values.Length < 3) return string.Empty;
-            var mod    = values[0]?.ToString() ?? "";
+            var name   = values[0]?.ToString() ?? "";
             var who    = values[1]?.ToString() ?? "";
             var start  = ToLocal(values[2]);
             // A missing or null stop shows "…" to mark a run that is still going.
             var stop   = ToLocal(values.Length > 3 ? values[3] : null);
             var startStr = start?.ToString("dd-MM-yy HH:mm:ss") ?? "";
             var stopStr  = stop?.ToString("HH:mm:ss")           ?? "…";
-            return $"{mod}  ·  {who}  ·  {startStr} → {stopStr}";
+            return $"{name}  ·  {who}  ·  {startStr} → {stopStr}";
         }
         /// <summary>
         /// Follows the same rule as the date converter, where a non-UTC kind is taken as UTC;
