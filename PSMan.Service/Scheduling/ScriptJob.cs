@@ -91,20 +91,20 @@ public class ScriptJob : IJob
             var divider = new string('.', Math.Max(0, innerW - sep.Length));
             var sepRow  = $" {sep} {divider} {sep}";
 
-            static string Row (string t, ref int w) => $"|  {t.PadRight(w)}|";
-            static string Sep (string p, ref int w) => p + new string('=', w + 3) + p;
+            static string Row (string t, int w) => $"|  {t.PadRight(w)}|";
+            static string Sep (string p, int w) => p + new string('=', w + 3) + p;
 
             _logger.LogInformation(
                 "\n{D}\n{Top}\n{H1}\n{L1}\n{Sp}\n{L2}\n{L3}\n{L4}\n{Bot}\n{D}",
                 sepRow,
-                Sep("+", ref innerW),
-                Row("  >>  SCRIPT EXECUTION STARTING", ref innerW),
-                Sep("+", ref innerW),
-                Row("", ref innerW),
-                Row(lines[0], ref innerW),
-                Row(lines[1], ref innerW),
-                Row(lines[2], ref innerW),
-                Sep("+", ref innerW),
+                Sep("+", innerW),
+                Row("  >>  SCRIPT EXECUTION STARTING", innerW),
+                Sep("+", innerW),
+                Row("", innerW),
+                Row(lines[0], innerW),
+                Row(lines[1], innerW),
+                Row(lines[2], innerW),
+                Sep("+", innerW),
                 sepRow);
         }
 
