@@ -71,7 +71,7 @@ namespace PSMan.UI.Converters
             var parts = (param as string ?? "#ffffff|#888888").Split('|');
             // When the parameter has no '|' the false colour falls back to grey.
             string color = value is true ? parts[0] : parts.Length > 1 ? parts[1] : "#888888";
-            return (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(color)!;
+            return new System.Windows.Media.BrushConverter().ConvertFrom(color)!;
         }
         public object ConvertBack(object value, Type t, object p, CultureInfo c)
             => throw new NotSupportedException();

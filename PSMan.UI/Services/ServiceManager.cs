@@ -89,8 +89,7 @@ namespace PSMan.UI.Services
             try
             {
                 using var sc = new ServiceController(ServiceName);
-                var status = sc.Status;
-                return Task.FromResult(status.ToString());
+                return Task.FromResult(sc.Status.ToString());
             }
             catch (System.InvalidOperationException)
             {

@@ -285,10 +285,9 @@ namespace PSMan.UI.ViewModels
             colors.TextSecondary = ThemeTextSecondary;
             colors.Accent        = ThemeAccent;
             colors.Danger        = ThemeDanger;
-            var presetName = _selectedThemePreset == "Custom" ? "Custom" : _selectedThemePreset;
             // The theme is applied before it is saved, so the display updates even if the save
             // fails.
-            ThemeService.Instance.ApplyColors(colors, presetName);
+            ThemeService.Instance.ApplyColors(colors, _selectedThemePreset);
             ThemeService.Instance.Save();
         }
 
